@@ -66,7 +66,7 @@ namespace Kingdee.K3.SCM.App.MEM.ServicePlugin
         {
             IOperationResult IOperationResult = new OperationResult();
             string mes = string.Empty;
-            FormMetadata meta = (FormMetadata)ServiceHelper.GetService<IMetaDataService>().Load(ctx, "MEM_FeeRequest");
+            FormMetadata meta = (FormMetadata)Kingdee.BOS.App.ServiceHelper.GetService<IMetaDataService>().Load(ctx, "MEM_FeeRequest");
             DynamicObject obj = BusinessDataServiceHelper.LoadSingle(ctx, id, meta.BusinessInfo.GetDynamicObjectType());
 
             string ERBillId = string.Empty;
@@ -145,10 +145,10 @@ namespace Kingdee.K3.SCM.App.MEM.ServicePlugin
                 IOperationResult.ValidationErrors.Add(val2);
                 return IOperationResult;
             }
-            FormMetadata meta = (FormMetadata)ServiceHelper.GetService<IMetaDataService>().Load(base.Context, "ER_ExpenseRequest");
+            FormMetadata meta = (FormMetadata)Kingdee.BOS.App.ServiceHelper.GetService<IMetaDataService>().Load(base.Context, "ER_ExpenseRequest");
             BusinessInfo info = meta.BusinessInfo;
             OperateOption ao = OperateOption.Create();
-            IAuditService ias = ServiceHelper.GetService<IAuditService>();
+            IAuditService ias = Kingdee.BOS.App.ServiceHelper.GetService<IAuditService>();
             // Distinct stops the same linked expense request from being audited twice.
             IOperationResult = ias.Audit(base.Context, info, ERIDlist.Distinct().ToArray(), ao);
 

@@ -64,7 +64,7 @@ namespace Kingdee.K3.SCM.App.MEM.ServicePlugin
             {
                 // The metadata load is the same on every pass; it can be moved above the loop
                 // without changing the result.
-                FormMetadata meta = (FormMetadata)ServiceHelper.GetService<IMetaDataService>().Load(ctx, "MEM_FeeReimburse");
+                FormMetadata meta = (FormMetadata)Kingdee.BOS.App.ServiceHelper.GetService<IMetaDataService>().Load(ctx, "MEM_FeeReimburse");
                 DynamicObject obj = BusinessDataServiceHelper.LoadSingle(ctx, ids[i], meta.BusinessInfo.GetDynamicObjectType());
 
                 string erBillId = string.Empty;

@@ -57,7 +57,7 @@ namespace Kingdee.K3.SCM.App.MEM.ServicePlugin
             bool flag = false;
             for (int i = 0; i < ids.Length; i++)
             {
-                FormMetadata meta = (FormMetadata)ServiceHelper.GetService<IMetaDataService>().Load(ctx, "MEM_FeeReimburse");
+                FormMetadata meta = (FormMetadata)Kingdee.BOS.App.ServiceHelper.GetService<IMetaDataService>().Load(ctx, "MEM_FeeReimburse");
                 DynamicObject obj = BusinessDataServiceHelper.LoadSingle(ctx, ids[i], meta.BusinessInfo.GetDynamicObjectType());
 
                 string erBillId = string.Empty;

@@ -75,7 +75,7 @@ namespace Kingdee.K3.SCM.App.MEM.ServicePlugIn
                 // links each payment source entry to its reimbursement entry through a shared
                 // instance id.
                 ReadInstDatasWithHisArgs readArgs = new ReadInstDatasWithHisArgs("AP_PAYBILL", "FPAYBILLSRCENTRY", fsebId.ToArray());
-                IBusinessFlowDataService service = ServiceHelper.GetService<IBusinessFlowDataService>();
+                IBusinessFlowDataService service = Kingdee.BOS.App.ServiceHelper.GetService<IBusinessFlowDataService>();
                 ReadInstDatasWithHisResult readResult = service.LoadInstDatasWithHis(base.Context, readArgs);
                 #endregion
 

@@ -1,7 +1,6 @@
 // 营销助销品管理 - 助销品申请单保存反写营销费用申请单，更新助销品金额项
 using Kingdee.BOS;
 using Kingdee.BOS.App.Data;
-using Kingdee.BOS.Context;
 using Kingdee.BOS.Core.Const;
 using Kingdee.BOS.Core.DynamicForm.PlugIn;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
