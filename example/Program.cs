@@ -55,7 +55,8 @@ namespace MemExample
             IOperationResult saved = ServiceHelper.GetService<ISaveService>().Save(ctx, info, bills, OperateOption.Create());
             if (saved.IsSuccess)
             {
-                bills.ToList().ForEach(b => Print(b, string.Empty));
+                object[] keys = bills.Select(b => b["Id"]).ToArray();
+                BusinessDataServiceHelper.Load(ctx, keys, info.GetDynamicObjectType()).ToList().ForEach(b => Print(b, string.Empty));
             }
             return saved;
         }
