@@ -43,8 +43,15 @@ namespace Kingdee.BOS.ServiceHelper
                 }
                 list.Add(obj);
             }
-            LoadReferences(ctx, list);
             return list;
+        }
+
+        /// <summary>The bills with these keys, their entity rows and their references.</summary>
+        internal static List<DynamicObject> LoadBills(Context ctx, DynamicObjectType type, long[] ids)
+        {
+            List<DynamicObject> bills = Load(ctx, type, type.Key, ids);
+            LoadReferences(ctx, bills);
+            return bills;
         }
 
         internal static void LoadReferences(Context ctx, IEnumerable<DynamicObject> objects)
@@ -55,7 +62,7 @@ namespace Kingdee.BOS.ServiceHelper
                 {
                     long id = Convert.ToInt64(obj[reference.Key + "_Id"]);
                     DynamicObjectType type = MetadataStore.Load(reference.Value).BusinessInfo.GetDynamicObjectType();
-                    obj[reference.Key] = id == 0 ? null : Load(ctx, type, type.Key, new[] { id }).FirstOrDefault();
+                    obj[reference.Key] = id == 0 ? null : LoadBills(ctx, type, new[] { id }).FirstOrDefault();
                 }
                 foreach (DynamicObjectType entity in obj.DynamicObjectType.Entities)
                 {
@@ -161,13 +168,13 @@ namespace Kingdee.BOS.ServiceHelper
         /// <summary>The bill with this key (a string key is converted), or null when there is none.</summary>
         public static DynamicObject LoadSingle(Context ctx, object pk, DynamicObjectType type)
         {
-            return DataStore.Load(ctx, type, type.Key, new[] { Convert.ToInt64(pk) }).FirstOrDefault();
+            return DataStore.LoadBills(ctx, type, new[] { Convert.ToInt64(pk) }).FirstOrDefault();
         }
 
         /// <summary>The bills with these keys, in key order; keys not found are left out.</summary>
         public static DynamicObject[] Load(Context ctx, object[] pks, DynamicObjectType type)
         {
-            return DataStore.Load(ctx, type, type.Key, pks.Select(Convert.ToInt64).ToArray()).ToArray();
+            return DataStore.LoadBills(ctx, type, pks.Select(Convert.ToInt64).ToArray()).ToArray();
         }
     }
 
