@@ -66,14 +66,11 @@ namespace Kingdee.BOS.Core.Validation
         public ValidationErrorInfo(string fieldKey, string billPKID, int dataEntityIndex, int rowIndex, string id, string message, string title, ErrorLevel level = ErrorLevel.Error)
         {
             this.BillPKID = billPKID;
-            this.DataEntityIndex = dataEntityIndex;
             this.Message = message;
             this.Title = title;
         }
 
         public string BillPKID { get; }
-
-        public int DataEntityIndex { get; }
 
         public string Message { get; }
 
