@@ -128,9 +128,10 @@ namespace Kingdee.K3.SCM.App.MEM.ServicePlugIn
                 MERGE INTO T_MEM_FEEREQUESTENTRY TT
                     USING
                     (
-	                    SELECT T0.FREIMBURSEDAMOUNT,T0.FAPPROVEDAMOUNT,T0.FREQUESTENTRYID FROM 
+	                    SELECT SUM(T0.FREIMBURSEDAMOUNT) FREIMBURSEDAMOUNT,SUM(T0.FAPPROVEDAMOUNT) FAPPROVEDAMOUNT,T0.FREQUESTENTRYID FROM 
 	                    T_MEM_FEEREIMBURSEENTRY T0
 	                    WHERE T0.FID IN (SELECT FID FROM table(fn_StrSplit(@FID,',',1)))
+	                    GROUP BY T0.FREQUESTENTRYID
                     ) TT1 ON (TT.FENTRYID=TT1.FREQUESTENTRYID)
                     WHEN MATCHED THEN
                     UPDATE 
@@ -335,9 +336,9 @@ namespace Kingdee.K3.SCM.App.MEM.ServicePlugIn
                                 IOperationResult operRet = null;
                                 ISubmitService submitService = Kingdee.BOS.App.ServiceHelper.GetService<ISubmitService>();
                                 operRet = submitService.Submit(this.Context, businessInfo, new object[] { sPKValue }, "Submit", operOption);
-                                // A failed submit is written to the log only and does not change
-                                // the successful save result recorded above; only its first
-                                // validation message is kept.
+                                // A failed submit is written to the log and turns the save result
+                                // recorded above into a failure; only its first validation message
+                                // is kept.
                                 if (!operRet.IsSuccess)
                                 {
                                     var errMessage = string.Empty;
@@ -345,6 +346,8 @@ namespace Kingdee.K3.SCM.App.MEM.ServicePlugIn
                                     {
                                         errMessage = operRet.ValidationErrors[0].Message;
                                     }
+                                    oper.Message = errMessage;
+                                    oper.SuccessStatus = false;
                                     Kingdee.BOS.Log.Logger.Info("MEM", $">>>>>>>>>>>>>>>>>>营销费用报销单自动下推费用报销单提交失败,{errMessage}");
                                 }
                                 #endregion
@@ -388,7 +391,7 @@ namespace Kingdee.K3.SCM.App.MEM.ServicePlugIn
         private ConvertOperationResult PushSaleOrder(Context ctx, ConvertArgs args, ListSelectedRowCollection selectRows, string sourceBillTypeId)
         {
             string targetBillTypeId = "";
-            var rule = GetRule(ctx, args.SrcFormId, args.DestFormId);
+            var rule = GetRule(ctx, args.SrcFormId, args.DestFormId, args.RuleName);
             // Only bill-type map policies are consulted; the first map whose source type equals
             // this group's type, or is "(All)", sets the target type. With no match the target
             // bill type stays empty.
@@ -425,18 +428,18 @@ namespace Kingdee.K3.SCM.App.MEM.ServicePlugIn
         }
 
         /// <summary>
-        /// Returns the first conversion rule defined between the two forms, or null when none
+        /// Returns the conversion rule of that name between the two forms, or null when none
         /// exists; a null rule makes the caller fail when it reads the policies, and that exception
         /// is reported as the "-3" result.
         /// </summary>
-        private ConvertRuleElement GetRule(Context ctx, string sourceBill, string targetBill)
+        private ConvertRuleElement GetRule(Context ctx, string sourceBill, string targetBill, string ruleName)
         {
             IMetaDataService chk = ServiceFactory.GetMetaDataService(ctx);
             try
             {
                 List<ConvertRuleElement> ruleList = new List<ConvertRuleElement>();
                 ruleList = chk.GetConvertRules(ctx, sourceBill, targetBill);
-                var rule = ruleList.FirstOrDefault();
+                var rule = ruleList.FirstOrDefault(p => p.Id == ruleName);
                 if (rule != null)
                 {
                     // FreePush lets the rule be used for a push that is not started from the

@@ -89,11 +89,9 @@ namespace Kingdee.K3.SCM.App.MEM.ServicePlugin
                     }
                     if (!string.IsNullOrEmpty(invType) && invType == "1")
                     {
-                        // The sums are compared, not each row. For example, rows approving 100 and
-                        // 50 against requests of 50 and 100 both total 150 and pass.
-                        decimal total = feeReimbEntries.Sum(p => Convert.ToDecimal(p["FApproveAmount"]));
-                        decimal totalReimburseAmount = feeReimbEntries.Sum(p => Convert.ToDecimal(p["FReimburseAmount"]));
-                        if (total != totalReimburseAmount)
+                        // Each row is compared: rows approving 100 and 50 against 50 and 100
+                        // fail, though both total 150.
+                        if (feeReimbEntries.Any(p => Convert.ToDecimal(p["FApproveAmount"]) != Convert.ToDecimal(p["FReimburseAmount"])))
                         {
                             msg = "发票类型为增值税发票时，每条分录的核准金额必须等于报销金额";
                             Logger.Info("MEM", msg);

@@ -84,6 +84,7 @@ namespace Kingdee.K3.SCM.App.MEM.ServicePlugin
                     ValidationErrorInfo val1 = new ValidationErrorInfo(string.Empty, "0", 0, 0, "0", mes, "营销费用申请单审核");
                     Logger.Info("MEM", mes);
                     IOperationResult.ValidationErrors.Add(val1);//记录没有通过审核的ID编号，提示用户查看没有通过审核的单据ID
+                    IOperationResult.IsSuccess = false;
                     return IOperationResult;
                 }
 

@@ -69,24 +69,24 @@ namespace Kingdee.K3.SCM.App.MEM.ServicePlugIn
                 IBusinessFlowDataService bizFlowDataService = Kingdee.BOS.App.ServiceHelper.GetService<IBusinessFlowDataService>();
                 ReadInstDatasWithHisResult logInstData = bizFlowDataService.LoadInstDatasWithHis(Context, readInstData);
 
-                // Adds the real paid amount of the selected payment bills onto the recipient's
-                // paid amount. It is cumulative: approving the same bill twice adds it twice. A
-                // reimbursement with no recipient row is skipped.
+                // Adds the real paid amount of each source entry of the selected payment bills onto
+                // the recipient's paid amount of the reimbursement that entry is linked to. It is
+                // cumulative: approving the same bill twice adds it twice. A reimbursement with no
+                // recipient row is skipped.
                 string sqlTBody = $@"
                         MERGE INTO T_MEM_FEEREIM_RECIPIENT TMFR
                         USING(
                             SELECT TMF.FID,SUM(TAP.FREALPAYAMOUNTFOR) FPAYEDAMOUNT FROM t_mem_feereimburse TMF 
                             INNER JOIN
-                                (SELECT T6.FID FSENTRYID,T2.FENTRYID FTENTRYID FROM 
+                                (SELECT T6.FID FSENTRYID,T1.FENTRYID FTENTRYID FROM 
                                 T_AP_PAYBILL T0
                                 INNER JOIN T_AP_PAYBILLSRCENTRY T1 ON T1.FID = T0.FID  
-                                INNER JOIN T_AP_PAYBILLENTRY T2 ON T1.FID = T2.FID  
                                 INNER JOIN {logInstData.TmpTableEntry} T4 ON T4.FTID = T1.FENTRYID AND T4.FTTABLENAME = 'T_AP_PAYBILLSRCENTRY' 
                                 INNER JOIN {logInstData.TmpTableEntry} T5 ON T5.FINSTANCEID = T4.FINSTANCEID AND T5.FSTABLENAME = 'T_MEM_FEEREIMBURSEENTRY'
                                 INNER JOIN T_MEM_FEEREIMBURSEENTRY T6 ON T6.FENTRYID=T5.FSID
                                 WHERE T0.FID IN (SELECT FID FROM table(fn_StrSplit(@FID,',',1)))
-                                GROUP BY T6.FID,T2.FENTRYID) TRES ON TMF.FID=TRES.FSENTRYID
-                            INNER JOIN T_AP_PAYBILLENTRY TAP ON TRES.FTENTRYID=TAP.FENTRYID
+                                GROUP BY T6.FID,T1.FENTRYID) TRES ON TMF.FID=TRES.FSENTRYID
+                            INNER JOIN T_AP_PAYBILLSRCENTRY TAP ON TRES.FTENTRYID=TAP.FENTRYID
                             GROUP BY TMF.FID
                         ) TT ON (TMFR.FID=TT.FID)
                         WHEN MATCHED THEN

@@ -39,9 +39,10 @@ namespace Kingdee.K3.SCM.App.MEM.ServicePlugIn
         public override void OnAfterFieldMapping(AfterFieldMappingEventArgs e)
         {
             //加载营销费用报销单
-            long id = sourceData.Select(p => Convert.ToInt64(p["FID"])).FirstOrDefault();
+            // The target bills follow the source bills in the order of the source data, one each.
+            long[] ids = sourceData.Select(p => Convert.ToInt64(p["FID"])).Distinct().ToArray();
             FormMetadata meta = (FormMetadata)Kingdee.BOS.App.ServiceHelper.GetService<IMetaDataService>().Load(this.Context, "MEM_FeeReimburse", true);
-            DynamicObject srcObj = BusinessDataServiceHelper.LoadSingle(this.Context, id, meta.BusinessInfo.GetDynamicObjectType());
+            DynamicObject srcObj = BusinessDataServiceHelper.LoadSingle(this.Context, ids.FirstOrDefault(), meta.BusinessInfo.GetDynamicObjectType());
             ExtendedDataEntity[] entities = e.TargetExtendDataEntitySet.FindByEntityKey("FBillHead");
             if (entities == null || entities.Length == 0 || srcObj == null)
             {
@@ -56,6 +57,7 @@ namespace Kingdee.K3.SCM.App.MEM.ServicePlugIn
             long staffId = GetDefaultRequestEmploye();
             foreach (ExtendedDataEntity row in entities)
             {
+                srcObj = BusinessDataServiceHelper.LoadSingle(this.Context, ids[row.DataEntityIndex], meta.BusinessInfo.GetDynamicObjectType());
                 row.DataEntity["ProposerID_Id"] = staffId; //申请人id, 取系统参数中的默认申请人
 
                 targetObj = row.DataEntity;

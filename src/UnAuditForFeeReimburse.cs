@@ -58,9 +58,10 @@ namespace Kingdee.K3.SCM.App.MEM.ServicePlugin
                 MERGE INTO T_MEM_FEEREQUESTENTRY TT
                     USING
                     (
-	                    SELECT T0.FREIMBURSEDAMOUNT,T0.FAPPROVEDAMOUNT,T0.FREQUESTENTRYID FROM 
+	                    SELECT SUM(T0.FREIMBURSEDAMOUNT) FREIMBURSEDAMOUNT,SUM(T0.FAPPROVEDAMOUNT) FAPPROVEDAMOUNT,T0.FREQUESTENTRYID FROM 
 	                    T_MEM_FEEREIMBURSEENTRY T0
 	                    WHERE T0.FID IN (SELECT FID FROM table(fn_StrSplit(@FID,',',1)))
+	                    GROUP BY T0.FREQUESTENTRYID
                     ) TT1 ON (TT.FENTRYID=TT1.FREQUESTENTRYID)
                     WHEN MATCHED THEN
                     UPDATE 

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Kingdee.BOS.Core.DynamicForm;
 using Xunit;
 
@@ -58,6 +59,15 @@ namespace MemPlugIns.Tests
         }
 
         [Fact]
+        public void PushOfSeveralBillsFillsEachFromItsOwnSource()
+        {
+            this.Reimbursement(3, "FYBXD01_SYS", 500, "(11, 113, 113)");
+            this.Reimbursement(4, "FYBXD01_SYS", 600, "(12, 50, 50)", "'6333'");
+            Assert.Equal(0, this.Example("MEM_FeeReimburse", "Push", "ER_ExpReimbursement", "3", "4"));
+            Assert.Equal("6222,6333", this.Scalar("SELECT string_agg(FBANKACCOUNTT, ',' ORDER BY FID) FROM T_ER_EXPENSEREIMB"));
+        }
+
+        [Fact]
         public void ProposerIsZeroWithoutTheSystemParameter()
         {
             this.Sql("DELETE FROM T_ESS_SYSTEM_PARAMETER");
@@ -69,12 +79,12 @@ namespace MemPlugIns.Tests
         [Fact]
         public void PushMakesOneGoodsRowPerGoodsLineWithTheOpenQuantity()
         {
-            this.Sql("INSERT INTO T_MEM_FEEREQUEST (FID, FDOCUMENTSTATUS) VALUES (1, 'C');" +
-                "INSERT INTO T_MEM_FEEREQUESTENTRY (FENTRYID, FID, FSTARTTIME, FENDTIME) VALUES (11, 1, '2026-01-01', '2026-12-31');" +
-                "INSERT INTO T_MEM_FEEREQUESTGOODS (FDETAILID, FENTRYID, FQTY, FBASEQTY, FLINKEDQTY, FLINKEDBASEQTY) VALUES (111, 11, 10, 10, 4, 4), (112, 11, 3, 3, 0, 0)");
+            this.Sql("INSERT INTO T_MEM_FEEREQUEST (FID, FDOCUMENTSTATUS) VALUES (1, 'C'), (2, 'C');" +
+                "INSERT INTO T_MEM_FEEREQUESTENTRY (FENTRYID, FID, FSTARTTIME, FENDTIME) VALUES (11, 1, '2026-01-01', '2026-12-31'), (12, 1, '2026-01-01', '2026-12-31'), (21, 2, '2026-01-01', '2026-12-31');" +
+                "INSERT INTO T_MEM_FEEREQUESTGOODS (FDETAILID, FENTRYID, FQTY, FBASEQTY, FLINKEDQTY, FLINKEDBASEQTY) VALUES (111, 11, 10, 10, 4, 4), (112, 11, 3, 3, 0, 0), (211, 21, 5, 5, 0, 0)");
             string rows = "SELECT string_agg(concat_ws('|', FSRCENTRYID, FSRCSUBENTRYID, trim_scale(FQTY), FSTARTDATE::date, FENDDATE::date), ';' ORDER BY FENTRYID) FROM T_MEM_GOODSREQUESTENTRY";
-            Assert.Equal(0, this.Example("MEM_FeeRequest", "Push", "MEM_GoodsRequest", "1"));
-            Assert.Equal("11|111|6|2026-01-01|2026-12-31;11|112|3|2026-01-01|2026-12-31", this.Scalar(rows));
+            Assert.Equal(0, this.Example("MEM_FeeRequest", "Push", "MEM_GoodsRequest", "1", "2"));
+            Assert.Equal("11|111|6|2026-01-01|2026-12-31;11|112|3|2026-01-01|2026-12-31;21|211|5|2026-01-01|2026-12-31", this.Scalar(rows));
             Assert.Equal(0, this.Example("MEM_FeeRequest", "Push", "MEM_GoodsRequest", "1"));
             Assert.EndsWith(";11|111|4|2026-01-01|2026-12-31;11|112|0|2026-01-01|2026-12-31", (string)this.Scalar(rows));
         }
@@ -99,6 +109,24 @@ namespace MemPlugIns.Tests
             this.Reimbursement(3, sourceType, 500, "(11, 113, 113)");
             Assert.True(this.Run("MEM_FeeReimburse", "Audit", 3).IsSuccess);
             Assert.Equal(targetType, this.Scalar("SELECT FBILLTYPEID FROM T_ER_EXPENSEREIMB"));
+        }
+
+        [Fact]
+        public void AuditPushTakesTheRuleOfItsNameWhereTheFormsHaveMore()
+        {
+            string file = Path.Combine(AppContext.BaseDirectory, "Metadata", "ConvertRules.json");
+            string rules = File.ReadAllText(file);
+            File.WriteAllText(file, "[{ \"Id\": \"Other\", \"SourceFormId\": \"MEM_FeeReimburse\", \"TargetFormId\": \"ER_ExpReimbursement\" }," + rules.TrimStart().Substring(1));
+            try
+            {
+                this.Reimbursement(3, "FYBXD01_SYS", 500, "(11, 113, 113)");
+                Assert.True(this.Run("MEM_FeeReimburse", "Audit", 3).IsSuccess);
+                Assert.Equal("FYBXD001_SYS", this.Scalar("SELECT FBILLTYPEID FROM T_ER_EXPENSEREIMB"));
+            }
+            finally
+            {
+                File.WriteAllText(file, rules);
+            }
         }
 
         [Fact]

@@ -56,7 +56,7 @@ namespace MemPlugIns.Tests
         [Fact]
         public void AuditAddsTheAmountsToTheRequestEntriesAndSetsTheRequestStatus()
         {
-            this.Reimbursement(5, "B", "0", "(11, 100, 90), (21, 40, 40), (31, 0, 0)");
+            this.Reimbursement(5, "B", "0", "(11, 60, 50), (11, 40, 40), (21, 40, 40), (31, 0, 0)");
             Assert.True(this.Run("MEM_FeeReimburse", "Audit", 5).IsSuccess);
             Assert.Equal("C", this.Status(5));
             Assert.Equal(new[] { 100m, 90m, 10m }, this.Amounts(11));
@@ -65,6 +65,7 @@ namespace MemPlugIns.Tests
 
         [Theory]
         [InlineData("(11, 100, 90)", "发票类型为增值税发票时，每条分录的核准金额必须等于报销金额")]
+        [InlineData("(11, 100, 50), (12, 50, 100)", "发票类型为增值税发票时，每条分录的核准金额必须等于报销金额")]
         [InlineData("", "营销费用报销单无关联申请单ID，审核不通过")]
         [InlineData("(11, 100, 100)", null)]
         public void AuditOfAVatInvoiceNeedsEqualSumsAndEveryBillNeedsEntries(string entries, string message)
@@ -85,7 +86,7 @@ namespace MemPlugIns.Tests
                 "UPDATE T_MEM_FEEREQUESTENTRY SET FREIMBURSEDAMOUNT = 20, FAPPROVEDAMOUNT = 20 WHERE FENTRYID = 12;" +
                 "UPDATE T_MEM_FEEREQUESTENTRY SET FREIMBURSEDAMOUNT = 80, FAPPROVEDAMOUNT = 80 WHERE FENTRYID = 21;" +
                 "UPDATE T_MEM_FEEREQUESTENTRY SET FREIMBURSEDAMOUNT = 30, FAPPROVEDAMOUNT = 30 WHERE FENTRYID = 31");
-            this.Reimbursement(5, "C", "0", "(11, 100, 90), (21, 40, 40), (31, 30, 30)");
+            this.Reimbursement(5, "C", "0", "(11, 60, 50), (11, 40, 40), (21, 40, 40), (31, 30, 30)");
             Assert.True(this.Run("MEM_FeeReimburse", "UnAudit", 5).IsSuccess);
             Assert.Equal("D", this.Status(5));
             Assert.Equal(new[] { 0m, 0m, 0m }, this.Amounts(11));

@@ -14,13 +14,15 @@ namespace MemPlugIns.Tests
                 $"INSERT INTO T_MEM_FEEREIM_RECIPIENT (FENTRYID, FID, FPAIDAMOUNT, FAPPROVEDPAYAMOUNT) VALUES ({id * 10 + 1}, {id}, {paid}, {approved})");
         }
 
-        /// <summary>A payment bill whose source entry is linked to the reimbursement entry.</summary>
-        private void PayBill(long id, int amount, long reimbursementEntryId)
+        /// <summary>A payment bill with one source entry per (amount, reimbursement entry), linked to that entry.</summary>
+        private void PayBill(long id, params (int Amount, long ReimbursementEntryId)[] sources)
         {
-            this.Sql($"INSERT INTO T_AP_PAYBILL VALUES ({id}, 'PAY{id}', 'B');" +
-                $"INSERT INTO T_AP_PAYBILLENTRY VALUES ({id * 10}, {id}, {amount});" +
-                $"INSERT INTO T_AP_PAYBILLSRCENTRY VALUES ({id * 10 + 1}, {id});" +
-                $"INSERT INTO T_BF_INSTANCEENTRY VALUES ({id}, 'T_MEM_FEEREIMBURSEENTRY', {reimbursementEntryId}, 'T_AP_PAYBILLSRCENTRY', {id * 10 + 1})");
+            this.Sql($"INSERT INTO T_AP_PAYBILL VALUES ({id}, 'PAY{id}', 'B')");
+            for (int i = 0; i < sources.Length; i++)
+            {
+                this.Sql($"INSERT INTO T_AP_PAYBILLSRCENTRY VALUES ({id * 10 + i}, {id}, {sources[i].Amount});" +
+                    $"INSERT INTO T_BF_INSTANCEENTRY VALUES ({id * 10 + i}, 'T_MEM_FEEREIMBURSEENTRY', {sources[i].ReimbursementEntryId}, 'T_AP_PAYBILLSRCENTRY', {id * 10 + i})");
+            }
         }
 
         private void FeeRequestGoods(int requested, int linked)
@@ -64,7 +66,7 @@ namespace MemPlugIns.Tests
         {
             this.Reimbursement(5, 0, 100);
             this.Reimbursement(6, 0, 100);
-            this.PayBill(7, amount, 50);
+            this.PayBill(7, (amount, 50));
             Assert.True(this.Run("AP_PAYBILL", "Audit", 7).IsSuccess);
             Assert.Equal(amount, this.Number("SELECT FPAIDAMOUNT FROM T_MEM_FEEREIM_RECIPIENT WHERE FID = 5"));
             Assert.Equal(payStatus, this.Scalar("SELECT FREIMBURSESTATUS FROM T_MEM_FEEREIMBURSE WHERE FID = 5"));
@@ -72,13 +74,13 @@ namespace MemPlugIns.Tests
         }
 
         [Fact]
-        public void PayBillUnAuditTakesThePaidAmountOffAgain()
+        public void PayBillUnAuditTakesEachReimbursementsOwnPaidAmountOffAgain()
         {
             this.Reimbursement(5, 100, 100);
-            this.PayBill(7, 30, 50);
+            this.Reimbursement(6, 100, 100);
+            this.PayBill(7, (30, 50), (100, 60));
             Assert.True(this.Run("AP_PAYBILL", "UnAudit", 7).IsSuccess);
-            Assert.Equal(70, this.Number("SELECT FPAIDAMOUNT FROM T_MEM_FEEREIM_RECIPIENT WHERE FID = 5"));
-            Assert.Equal("2", this.Scalar("SELECT FREIMBURSESTATUS FROM T_MEM_FEEREIMBURSE WHERE FID = 5"));
+            Assert.Equal("70|2;0|1", this.Scalar("SELECT string_agg(trim_scale(FPAIDAMOUNT) || '|' || FREIMBURSESTATUS, ';' ORDER BY T0.FID) FROM T_MEM_FEEREIM_RECIPIENT T0 JOIN T_MEM_FEEREIMBURSE T1 ON T1.FID = T0.FID"));
         }
 
         [Theory]
@@ -107,7 +109,7 @@ namespace MemPlugIns.Tests
         public void GoodsRequestSaveSetsTheLinkedQuantityFromEveryGoodsRequest()
         {
             this.FeeRequestGoods(10, 0);
-            this.GoodsRequest(100, "(101, 6, 0, 111)");
+            this.GoodsRequest(100, "(101, 4, 0, 111), (102, 2, 0, 111)");
             this.GoodsRequest(200, "(201, 3, 0, 111)");
             Assert.True(this.Run("MEM_GoodsRequest", "Save", 100).IsSuccess);
             Assert.Equal(9, this.Linked());
@@ -128,7 +130,7 @@ namespace MemPlugIns.Tests
         {
             this.FeeRequestGoods(10, 9);
             this.GoodsRequest(100, "(101, 6, 0, 111)");
-            this.GoodsRequest(200, "(201, 3, 0, 111)");
+            this.GoodsRequest(200, "(201, 2, 0, 111), (202, 1, 0, 111)");
             Assert.True(this.Run("MEM_GoodsRequest", "Delete", 200).IsSuccess);
             Assert.Equal(6, this.Linked());
             Assert.Equal(0, this.Number("SELECT COUNT(*) FROM T_MEM_GOODSREQUESTENTRY WHERE FID = 200"));

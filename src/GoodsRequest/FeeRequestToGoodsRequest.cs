@@ -33,11 +33,11 @@ namespace Kingdee.K3.SCM.App.MEM.ServicePlugin.GoodsRequest
 
         public override void OnAfterFieldMapping(AfterFieldMappingEventArgs e)
         {
-            // Only the first source bill is loaded. Every target bill below is filled from that
-            // one bill's goods lines.
-            long fisrtSourceBillId = this.sourceData.Select(p => Convert.ToInt64(p["FID"])).FirstOrDefault();
+            // The target bills follow the source bills in the order of the source data, one each;
+            // each target bill below is filled from its own source bill's goods lines.
+            long[] sourceBillIds = this.sourceData.Select(p => Convert.ToInt64(p["FID"])).Distinct().ToArray();
             FormMetadata metaForm = Kingdee.BOS.App.ServiceHelper.GetService<IMetaDataService>().Load(this.Context, "MEM_FeeRequest", true) as FormMetadata;
-            DynamicObject srcObj = BusinessDataServiceHelper.LoadSingle(this.Context, fisrtSourceBillId, metaForm.BusinessInfo.GetDynamicObjectType());
+            DynamicObject srcObj = BusinessDataServiceHelper.LoadSingle(this.Context, sourceBillIds.FirstOrDefault(), metaForm.BusinessInfo.GetDynamicObjectType());
             ExtendedDataEntity[] results = e.TargetExtendDataEntitySet.FindByEntityKey("FBillHead");
             // No target heads, or a source bill that could not be loaded, leaves the mapped result
             // unchanged.
@@ -51,6 +51,7 @@ namespace Kingdee.K3.SCM.App.MEM.ServicePlugin.GoodsRequest
             foreach (ExtendedDataEntity item in results)
             {
                 _obj = item.DataEntity;
+                srcObj = BusinessDataServiceHelper.LoadSingle(this.Context, sourceBillIds[item.DataEntityIndex], metaForm.BusinessInfo.GetDynamicObjectType());
                 CreateGoodsData(info, _obj,srcObj);
                 objList.Add(_obj);
             }
@@ -91,10 +92,9 @@ namespace Kingdee.K3.SCM.App.MEM.ServicePlugin.GoodsRequest
         {
             // Replaces the mapped entry rows with one row per goods line of each source entry.
             DynamicObjectCollection goodsColl = billObj["FEntity"] as DynamicObjectCollection;
-            if (goodsColl.Count > 0)
+            while (goodsColl.Count > 0)
             {
-                // Only the first existing row is removed. Any other mapped rows stay ahead of the
-                // appended ones.
+                // Every mapped row is removed, so only the appended rows stay.
                 goodsColl.RemoveAt(0);
             }
             if (srcObj != null)
