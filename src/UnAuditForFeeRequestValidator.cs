@@ -82,6 +82,7 @@ namespace Kingdee.K3.SCM.App.MEM.ServicePlugin
                     Logger.Info("MEM", $"仅允许反审核已审核的财务申请单");
                     ValidationErrorInfo val = new ValidationErrorInfo("", "0", 0, 0, "0", text, "营销费用申请单反审核", ErrorLevel.FatalError);
                     result.ValidationErrors.Add(val);
+                    result.IsSuccess = false;
                     return result;
                 }
                 
